@@ -695,7 +695,7 @@ namespace CaldeDor.Trace
             }
         }
 
-        private static string GetDbType(string commandTypeName)
+        internal static string GetDbType(string commandTypeName)
         {
             if (commandTypeName == "SqlCommand")
             {

@@ -194,7 +194,7 @@ namespace CaldeDor.Trace.Sections
             return true;
         }
 
-        private static String getHttpRequestIpAddress(HttpRequestMessage request)
+        internal static String getHttpRequestIpAddress(HttpRequestMessage request)
         {
             try
             {

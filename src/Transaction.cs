@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+
+namespace CaldeDor.Trace
+{
+    /// <summary>
+    /// The steps of one request or blank transaction, in the order they were added.
+    /// </summary>
+    public class Transaction
+    {
+        private readonly List<Step> steps = new List<Step>();
+
+        public Transaction(Step transactionStep)
+        {
+            TransactionStep = transactionStep;
+            CurrentStep = transactionStep;
+            Add(transactionStep);
+        }
+
+        public Step TransactionStep { get; }
+
+        /// <summary>
+        /// The innermost open section, the root when none is open.
+        /// </summary>
+        public Step CurrentStep { get; set; }
+
+        public int MethodHookDepth { get; set; }
+
+        internal bool Ended { get; set; }
+
+        public IReadOnlyList<Step> Steps
+        {
+            get { return steps; }
+        }
+
+        internal void Add(Step step)
+        {
+            step.Transaction = this;
+            lock (steps)
+            {
+                steps.Add(step);
+            }
+        }
+    }
+}

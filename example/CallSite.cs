@@ -4,13 +4,13 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using CaldeDor.Trace.Emit;
 
-namespace CaldeDor.Trace.Tests
+namespace CaldeDor.Trace.Example
 {
     /// <summary>
     /// The profiler's part: the opcode, metadata token and MVID address that a rewritten call site
     /// passes to a hook for the method it called.
     /// </summary>
-    internal static class CallSite
+    public static class CallSite
     {
         private static readonly Dictionary<Module, long> MvidAddresses = new Dictionary<Module, long>();
 

@@ -33,11 +33,8 @@ namespace CaldeDor.Trace.Example
 
             using (var listener = StartListener())
             {
-                var config = new HttpConfiguration();
-                config.Routes.MapHttpRoute("default", "api/{controller}/{id}", new { id = RouteParameter.Optional });
-
-                Send(config, "http://localhost/api/items?category=tools&page=2&sort=name");
-                Send(config, "http://localhost/api/items/99");
+                Send("http://localhost/api/items?category=tools&page=2&sort=name");
+                Send("http://localhost/api/items/99");
 
                 // A DB call made outside any request.
                 var count = new SqliteCommand("SELECT COUNT(*) FROM items", Database);
@@ -50,7 +47,7 @@ namespace CaldeDor.Trace.Example
         /// <summary>
         /// Answers /ok with 200 and any other path with 404, on a free loopback port.
         /// </summary>
-        private static HttpListener StartListener()
+        public static HttpListener StartListener()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -76,12 +73,20 @@ namespace CaldeDor.Trace.Example
             return listener;
         }
 
-        /// <summary>
-        /// Sends one request through the Web API hook, as the rewritten call site in Web API's
-        /// dispatcher would, and prints the response.
-        /// </summary>
-        private static void Send(HttpConfiguration config, string url)
+        private static void Send(string url)
         {
+            var response = (HttpResponseMessage)Execute(new ItemsController(), url).Result;
+            Console.WriteLine(url + " -> " + (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>
+        /// Sends a GET request to the controller through the Web API hook, as the rewritten call
+        /// site in Web API's dispatcher would, with a real HttpControllerContext.
+        /// </summary>
+        public static Task<object> Execute(ApiController controller, string url)
+        {
+            var config = new HttpConfiguration();
+            config.Routes.MapHttpRoute("default", "api/{controller}/{id}", new { id = RouteParameter.Optional });
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Host = "localhost";
             request.Headers.Add("X-User-Ticket", "ticket-7");
@@ -89,18 +94,15 @@ namespace CaldeDor.Trace.Example
             var routeData = config.Routes.GetRouteData(request);
             routeData.RemoveOptionalRoutingParameters();
             request.SetRouteData(routeData);
-            var controller = new ItemsController();
             var context = new HttpControllerContext(config, routeData, request)
             {
-                ControllerDescriptor = new HttpControllerDescriptor(config, "Items", typeof(ItemsController)),
+                ControllerDescriptor = new HttpControllerDescriptor(config, (string)routeData.Values["controller"], controller.GetType()),
                 Controller = controller
             };
 
-            var task = (Task<object>)AspNetWebApi2Section.ExecuteAsync(controller, context, null, CallSite.Callvirt,
+            return (Task<object>)AspNetWebApi2Section.ExecuteAsync(controller, context, null, CallSite.Callvirt,
                 CallSite.Token(typeof(IHttpController), "ExecuteAsync", typeof(HttpControllerContext), typeof(CancellationToken)),
                 CallSite.Mvid(typeof(IHttpController)));
-            var response = (HttpResponseMessage)task.Result;
-            Console.WriteLine(url + " -> " + (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result);
         }
     }
 

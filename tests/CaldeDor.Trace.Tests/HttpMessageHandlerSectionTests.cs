@@ -1,0 +1,130 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using CaldeDor.Trace.Configuration;
+using CaldeDor.Trace.Example;
+using CaldeDor.Trace.Sections;
+using CaldeDor.Trace.Utils;
+using Xunit;
+
+namespace CaldeDor.Trace.Tests
+{
+    public class HttpMessageHandlerSectionTests : IDisposable
+    {
+        private readonly HttpListener listener = Program.StartListener();
+
+        public void Dispose()
+        {
+            listener.Stop();
+        }
+
+        private class AnswerHandler : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Accepted));
+            }
+        }
+
+        private static HttpResponseMessage Send(HttpMessageHandler handler, HttpRequestMessage request)
+        {
+            var task = (Task<object>)HttpMessageHandlerSection.HttpMessageHandler_SendAsync(handler, request, null, CallSite.Callvirt,
+                CallSite.Token(typeof(HttpMessageHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
+                CallSite.Mvid(typeof(HttpMessageHandler)));
+            return (HttpResponseMessage)task.GetAwaiter().GetResult();
+        }
+
+        [Fact]
+        public void HttpClientHandlerCallRecordsAnHttpcStepWithoutTheQuery()
+        {
+            HttpResponseMessage response = null;
+            var transaction = Traced.InTransaction(() =>
+            {
+                var task = (Task<object>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(new HttpClientHandler(),
+                    new HttpRequestMessage(HttpMethod.Get, Program.ListenerUrl + "ok?token=secret"), null, CallSite.Callvirt,
+                    CallSite.Token(typeof(HttpClientHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
+                    CallSite.Mvid(typeof(HttpClientHandler)));
+                response = (HttpResponseMessage)task.Result;
+            });
+
+            Assert.Equal("pong", response.Content.ReadAsStringAsync().Result);
+            var step = transaction.Steps.Single(s => s.Type == PacketType.Httpc && s != transaction.TransactionStep);
+            Assert.Equal(Program.ListenerUrl + "ok", step.HttpUrl);
+            Assert.Equal("GET", step.HttpMethod);
+            Assert.False(step.Error);
+        }
+
+        [Theory]
+        [InlineData("", true)]
+        [InlineData("404:/missing", false)]
+        public void ErrorStatusOfAnOutboundCallAddsAnErrorStepUnlessIgnored(string ignore, bool error)
+        {
+            using (new SettingsScope())
+            {
+                Settings.Instance.HttpcStatusIgnore = new[] { ignore };
+                HttpResponseMessage response = null;
+                var transaction = Traced.InTransaction(() =>
+                    response = Send(new HttpClientHandler(), new HttpRequestMessage(HttpMethod.Get, Program.ListenerUrl + "missing")));
+
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                var step = transaction.Steps[1];
+                Assert.Equal(error, step.Error);
+                Assert.Equal(error, transaction.Steps.Any(s => s.Type == PacketType.Error && s.Parent == step));
+            }
+        }
+
+        [Fact]
+        public void FailingCallIsRecordedAndTheSameExceptionReachesTheCaller()
+        {
+            listener.Stop();
+            Exception thrown = null;
+            var transaction = Traced.InTransaction(() => thrown = Record.Exception(() =>
+                Send(new HttpClientHandler(), new HttpRequestMessage(HttpMethod.Get, Program.ListenerUrl + "ok"))));
+
+            Assert.IsType<HttpRequestException>(thrown);
+            Assert.Equal(typeof(HttpRequestException).FullName, transaction.Steps[1].ErrorType);
+        }
+
+        [Fact]
+        public void OtherHandlersDiagnosticsRequestsAndDuplicatesOfTheParentPassUntraced()
+        {
+            var url = Program.ListenerUrl + "ok";
+            var diagnostics = new HttpRequestMessage(HttpMethod.Get, url);
+            diagnostics.Headers.Add("X-MS-Host-HttpClient", "DiagnosticsHandlerClient");
+            var root = Tracer.Instance.StartTransaction(new Step(null, false) { Type = PacketType.Httpc, HttpMethod = "GET", HttpUrl = url });
+            var transaction = ActiveTransaction.Instance.Transaction;
+            var statuses = new[]
+            {
+                Send(new AnswerHandler(), new HttpRequestMessage(HttpMethod.Get, url)).StatusCode,
+                Send(new HttpClientHandler(), diagnostics).StatusCode,
+                Send(new HttpClientHandler(), new HttpRequestMessage(HttpMethod.Get, url + "?again=1")).StatusCode
+            };
+            Traced.Output(() =>
+            {
+                Tracer.Instance.EndTransaction(root);
+                return Task.CompletedTask;
+            });
+
+            Assert.Equal(new[] { HttpStatusCode.Accepted, HttpStatusCode.OK, HttpStatusCode.OK }, statuses);
+            Assert.Single(transaction.Steps);
+        }
+
+        [Theory]
+        [InlineData("", 399, "http://a/x", false)]
+        [InlineData("", 500, "http://a/x", true)]
+        [InlineData("500", 500, "http://a/x", false)]
+        [InlineData("404:/health", 404, "http://a/health", false)]
+        [InlineData("404:/health", 404, "http://a/orders", true)]
+        public void StatusIsAnErrorFromFourHundredUnlessTheIgnoreListHoldsIt(string ignore, int status, string url, bool error)
+        {
+            using (new SettingsScope())
+            {
+                Settings.Instance.TransactionStatusIgnore = new[] { ignore };
+                Assert.Equal(error, HttpUtils.CheckStatusIgnore(status, url));
+            }
+        }
+    }
+}

@@ -44,13 +44,13 @@ namespace CaldeDor.Trace.Tests
         }
 
         [Fact]
-        public void RequestIsWrittenAsOneTransactionWithTheActionsStepsNested()
+        public async Task RequestIsWrittenAsOneTransactionWithTheActionsStepsNested()
         {
             HttpResponseMessage response;
             var written = Execute("http://localhost/api/Orders?Page=2", out response);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("2", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("2", await response.Content.ReadAsStringAsync());
             var lines = written.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2, lines.Length);
             Assert.StartsWith("Httpc HttpUrl=http://localhost/api/orders?page=2 HttpMethod=GET HttpRequestHeadersHost=localhost " +
@@ -119,7 +119,7 @@ namespace CaldeDor.Trace.Tests
         }
 
         [Fact]
-        public void DisabledSectionGivesTheResponseAndNoTransaction()
+        public async Task DisabledSectionGivesTheResponseAndNoTransaction()
         {
             using (new SettingsScope())
             {
@@ -127,7 +127,7 @@ namespace CaldeDor.Trace.Tests
                 HttpResponseMessage response;
                 var written = Execute("http://localhost/api/orders", out response);
 
-                Assert.Equal("2", response.Content.ReadAsStringAsync().Result);
+                Assert.Equal("2", await response.Content.ReadAsStringAsync());
                 Assert.Equal("", written);
             }
         }

@@ -38,7 +38,7 @@ namespace CaldeDor.Trace.Tests
         }
 
         [Fact]
-        public void HttpClientHandlerCallRecordsAnHttpcStepWithoutTheQuery()
+        public async Task HttpClientHandlerCallRecordsAnHttpcStepWithoutTheQuery()
         {
             HttpResponseMessage response = null;
             var transaction = Traced.InTransaction(() =>
@@ -50,7 +50,7 @@ namespace CaldeDor.Trace.Tests
                 response = (HttpResponseMessage)task.Result;
             });
 
-            Assert.Equal("pong", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("pong", await response.Content.ReadAsStringAsync());
             var step = transaction.Steps.Single(s => s.Type == PacketType.Httpc && s != transaction.TransactionStep);
             Assert.Equal(Program.ListenerUrl + "ok", step.HttpUrl);
             Assert.Equal("GET", step.HttpMethod);

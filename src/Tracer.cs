@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 
 namespace CaldeDor.Trace
@@ -122,7 +121,7 @@ namespace CaldeDor.Trace
         private static void Write(Transaction transaction)
         {
             var text = new StringBuilder();
-            foreach (var step in transaction.Steps.ToList())
+            foreach (var step in transaction.CopySteps())
             {
                 var depth = 0;
                 for (var parent = step.Parent; parent != null; parent = parent.Parent)

@@ -32,6 +32,14 @@ namespace CaldeDor.Trace
             get { return steps; }
         }
 
+        internal List<Step> CopySteps()
+        {
+            lock (steps)
+            {
+                return new List<Step>(steps);
+            }
+        }
+
         internal void Add(Step step)
         {
             step.Transaction = this;

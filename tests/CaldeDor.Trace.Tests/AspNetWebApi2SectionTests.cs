@@ -58,15 +58,21 @@ namespace CaldeDor.Trace.Tests
             Assert.StartsWith("  DBSql OutHost=:memory: DbType=sqlite SqlQuery=SELECT COUNT(*) FROM items", lines[1]);
         }
 
-        [Fact]
-        public void ErrorStatusMarksTheRootAndAddsTheBody()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ErrorStatusMarksTheRootAndAddsTheBodyWhileEnabled(bool enabled)
         {
-            HttpResponseMessage response;
-            var written = Execute("http://localhost/api/orders/9", out response);
+            using (new SettingsScope())
+            {
+                Settings.Instance.TransactionStatusErrorEnable = enabled;
+                HttpResponseMessage response;
+                var written = Execute("http://localhost/api/orders/9", out response);
 
-            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
-            Assert.Contains(" Error=True ErrorMsg=HTTP Status Code 404 ", written.Split('\n')[0]);
-            Assert.Contains("  Msg MessageHash=Content MessageDesc=\"no order 9\" Error=True", written);
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                Assert.Equal(enabled, written.Split('\n')[0].Contains(" Error=True ErrorMsg=HTTP Status Code 404 "));
+                Assert.Equal(enabled, written.Contains("  Msg MessageHash=Content MessageDesc=\"no order 9\" Error=True"));
+            }
         }
 
         [Fact]

@@ -58,12 +58,14 @@ namespace CaldeDor.Trace.Tests
         }
 
         [Theory]
-        [InlineData("", true)]
-        [InlineData("404:/missing", false)]
-        public void ErrorStatusOfAnOutboundCallAddsAnErrorStepUnlessIgnored(string ignore, bool error)
+        [InlineData(true, "", true)]
+        [InlineData(true, "404:/missing", false)]
+        [InlineData(false, "", false)]
+        public void ErrorStatusOfAnOutboundCallAddsAnErrorStepWhileEnabledAndNotIgnored(bool enabled, string ignore, bool error)
         {
             using (new SettingsScope())
             {
+                Settings.Instance.HttpcStatusErrorEnable = enabled;
                 Settings.Instance.HttpcStatusIgnore = new[] { ignore };
                 HttpResponseMessage response = null;
                 var transaction = Traced.InTransaction(() =>

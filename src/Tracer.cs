@@ -121,7 +121,7 @@ namespace CaldeDor.Trace
         private static void Write(Transaction transaction)
         {
             var text = new StringBuilder();
-            foreach (var step in transaction.CopySteps())
+            foreach (var step in transaction.Steps)
             {
                 var depth = 0;
                 for (var parent = step.Parent; parent != null; parent = parent.Parent)

@@ -27,16 +27,17 @@ namespace CaldeDor.Trace
 
         internal bool Ended { get; set; }
 
+        /// <summary>
+        /// A copy of the steps, taken under the lock that guards adding.
+        /// </summary>
         public IReadOnlyList<Step> Steps
         {
-            get { return steps; }
-        }
-
-        internal List<Step> CopySteps()
-        {
-            lock (steps)
+            get
             {
-                return new List<Step>(steps);
+                lock (steps)
+                {
+                    return new List<Step>(steps);
+                }
             }
         }
 

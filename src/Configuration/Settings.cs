@@ -81,7 +81,7 @@ namespace CaldeDor.Trace.Configuration
         private static string[] ReadList(string key)
         {
             return (Read(key) ?? string.Empty)
-                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Split(',')
                 .Select(item => item.Trim())
                 .Where(item => item.Length > 0)
                 .ToArray();

@@ -31,7 +31,7 @@ namespace CaldeDor.Trace
 
             try
             {
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -179,7 +179,7 @@ namespace CaldeDor.Trace
                 var command = message.GetProperty<string>("Command").GetValueOrDefault() ?? "UNKNOWN";
                 var commandKey = message.GetProperty<string>("CommandKey").GetValueOrDefault() ?? "UNKNOWN";
 
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -220,7 +220,7 @@ namespace CaldeDor.Trace
                 var command = message.GetProperty<string>("Command").GetValueOrDefault() ?? "UNKNOWN";
                 var commandKey = message.GetProperty<string>("CommandKey").GetValueOrDefault() ?? "UNKNOWN";
 
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -406,7 +406,7 @@ namespace CaldeDor.Trace
                 Type classType = adapter.GetType();
                 PropertyInfo[] propertyInfos = classType.GetProperties();
 
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -462,7 +462,7 @@ namespace CaldeDor.Trace
                     return null;
                 }
 
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -631,7 +631,7 @@ namespace CaldeDor.Trace
 
             try
             {
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -673,7 +673,7 @@ namespace CaldeDor.Trace
                 var message = string.Join(" ", cmd.Select(b => Encoding.UTF8.GetString(b)));
 
 
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;
@@ -803,7 +803,7 @@ namespace CaldeDor.Trace
 
             try
             {
-                var parentStep = ActiveTransaction.Instance.Transaction?.TransactionStep;
+                var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
                 if (parentStep == null)
                 {
                     return null;

@@ -88,6 +88,25 @@ namespace CaldeDor.Trace.Tests
             }
         }
 
+        [Fact]
+        public void CallInsideAnOpenDbStepOfTheSameSqlMakesNoSecondStep()
+        {
+            using (var connection = Traced.OpenDatabase())
+            {
+                Step open = null;
+                var transaction = Traced.InTransaction(() =>
+                {
+                    open = Tracer.Instance.StartSection(new Step { Type = PacketType.DBSql, DbType = "sqlite", SqlQuery = "SELECT 1" });
+                    Assert.Equal(1L, Traced.ExecuteScalar(new SqliteCommand("SELECT 1", connection)));
+                    Traced.ExecuteScalar(new SqliteCommand("SELECT 2", connection));
+                    Tracer.Instance.EndSection(open);
+                });
+
+                Assert.Same(open, transaction.Steps.Skip(2).Single().Parent);
+                Assert.Equal("SELECT 2", transaction.Steps[2].SqlQuery);
+            }
+        }
+
         [Theory]
         [InlineData(true, 0, true)]
         [InlineData(true, 60000, false)]

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using CaldeDor.Trace.Configuration;
+using CaldeDor.Trace.Emit;
 using CaldeDor.Trace.Example;
 using CaldeDor.Trace.Sections;
 using CaldeDor.Trace.Utils;
@@ -26,6 +27,17 @@ namespace CaldeDor.Trace.Tests
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Accepted));
+            }
+        }
+
+        private class ChainedHandler : HttpClientHandler
+        {
+            // The override's base call site, as the profiler rewrites it: call HttpClientHandler::SendAsync.
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                return (HttpResponseMessage)await (Task<object>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(this, request, null,
+                    (int)OpCodeValue.Call, CallSite.Token(typeof(HttpClientHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
+                    CallSite.Mvid(typeof(HttpClientHandler)));
             }
         }
 
@@ -91,27 +103,21 @@ namespace CaldeDor.Trace.Tests
         }
 
         [Fact]
-        public void OtherHandlersDiagnosticsRequestsAndDuplicatesOfTheParentPassUntraced()
+        public void OtherHandlersDiagnosticsRequestsAndChainedBaseCallsMakeNoSecondStep()
         {
             var url = Program.ListenerUrl + "ok";
             var diagnostics = new HttpRequestMessage(HttpMethod.Get, url);
             diagnostics.Headers.Add("X-MS-Host-HttpClient", "DiagnosticsHandlerClient");
-            var root = Tracer.Instance.StartTransaction(new Step(null, false) { Type = PacketType.Httpc, HttpMethod = "GET", HttpUrl = url });
-            var transaction = ActiveTransaction.Instance.Transaction;
-            var statuses = new[]
+            var statuses = new HttpStatusCode[3];
+            var transaction = Traced.InTransaction(() =>
             {
-                Send(new AnswerHandler(), new HttpRequestMessage(HttpMethod.Get, url)).StatusCode,
-                Send(new HttpClientHandler(), diagnostics).StatusCode,
-                Send(new HttpClientHandler(), new HttpRequestMessage(HttpMethod.Get, url + "?again=1")).StatusCode
-            };
-            Traced.Output(() =>
-            {
-                Tracer.Instance.EndTransaction(root);
-                return Task.CompletedTask;
+                statuses[0] = Send(new AnswerHandler(), new HttpRequestMessage(HttpMethod.Get, url)).StatusCode;
+                statuses[1] = Send(new HttpClientHandler(), diagnostics).StatusCode;
+                statuses[2] = Send(new ChainedHandler(), new HttpRequestMessage(HttpMethod.Get, url)).StatusCode;
             });
 
             Assert.Equal(new[] { HttpStatusCode.Accepted, HttpStatusCode.OK, HttpStatusCode.OK }, statuses);
-            Assert.Single(transaction.Steps);
+            Assert.Equal(url, transaction.Steps.Skip(1).Single().HttpUrl);
         }
 
         [Theory]

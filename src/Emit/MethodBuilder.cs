@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -19,6 +20,12 @@ namespace CaldeDor.Trace.Emit
     {
         private const BindingFlags DeclaredInstanceMethods =
             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        // What a resolved method and call form give does not change: each delegate is emitted once,
+        // and each module is looked up once it is found.
+        private static readonly ConcurrentDictionary<Tuple<MethodInfo, bool>, TDelegate> Delegates =
+            new ConcurrentDictionary<Tuple<MethodInfo, bool>, TDelegate>();
+        private static readonly ConcurrentDictionary<Guid, Module> Modules = new ConcurrentDictionary<Guid, Module>();
 
         private readonly long moduleVersionPtr;
         private readonly int mdToken;
@@ -69,6 +76,12 @@ namespace CaldeDor.Trace.Emit
                 method = FindOnConcreteType();
             }
 
+            var callvirt = opCode == (int)OpCodeValue.Callvirt && !method.IsStatic;
+            return Delegates.GetOrAdd(Tuple.Create(method, callvirt), key => Emit(key.Item1, key.Item2));
+        }
+
+        private static TDelegate Emit(MethodInfo method, bool callvirt)
+        {
             var invoke = typeof(TDelegate).GetMethod("Invoke");
             var delegateTypes = invoke.GetParameters().Select(p => p.ParameterType).ToArray();
             var targetTypes = (method.IsStatic ? Type.EmptyTypes : new[] { method.DeclaringType })
@@ -89,7 +102,7 @@ namespace CaldeDor.Trace.Emit
                 EmitConversion(il, delegateTypes[i], targetTypes[i]);
             }
 
-            il.Emit(opCode == (int)OpCodeValue.Callvirt && !method.IsStatic ? OpCodes.Callvirt : OpCodes.Call, method);
+            il.Emit(callvirt ? OpCodes.Callvirt : OpCodes.Call, method);
             if (invoke.ReturnType == typeof(Task<object>) && method.ReturnType.IsGenericType &&
                 method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>) && method.ReturnType != typeof(Task<object>))
             {
@@ -115,10 +128,19 @@ namespace CaldeDor.Trace.Emit
             var mvid = new byte[16];
             Marshal.Copy(new IntPtr(moduleVersionPtr), mvid, 0, mvid.Length);
             var moduleVersionId = new Guid(mvid);
-            var module = AppDomain.CurrentDomain.GetAssemblies()
-                .Where(assembly => !assembly.IsDynamic)
-                .SelectMany(assembly => assembly.GetModules())
-                .FirstOrDefault(m => m.ModuleVersionId == moduleVersionId);
+            Module module;
+            if (!Modules.TryGetValue(moduleVersionId, out module))
+            {
+                module = AppDomain.CurrentDomain.GetAssemblies()
+                    .Where(assembly => !assembly.IsDynamic)
+                    .SelectMany(assembly => assembly.GetModules())
+                    .FirstOrDefault(m => m.ModuleVersionId == moduleVersionId);
+                if (module != null)
+                {
+                    Modules[moduleVersionId] = module;
+                }
+            }
+
             try
             {
                 return module?.ResolveMethod(mdToken) as MethodInfo;

@@ -75,7 +75,7 @@ namespace CaldeDor.Trace.Example
 
         private static void Send(string url)
         {
-            var response = (HttpResponseMessage)Execute(new ItemsController(), url).Result;
+            var response = Execute(new ItemsController(), url).Result;
             Console.WriteLine(url + " -> " + (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result);
         }
 
@@ -83,7 +83,7 @@ namespace CaldeDor.Trace.Example
         /// Sends a GET request to the controller through the Web API hook, as the rewritten call
         /// site in Web API's dispatcher would, with a real HttpControllerContext.
         /// </summary>
-        public static Task<object> Execute(ApiController controller, string url)
+        public static Task<HttpResponseMessage> Execute(ApiController controller, string url)
         {
             var config = new HttpConfiguration();
             config.Routes.MapHttpRoute("default", "api/{controller}/{id}", new { id = RouteParameter.Optional });
@@ -100,7 +100,7 @@ namespace CaldeDor.Trace.Example
                 Controller = controller
             };
 
-            return (Task<object>)AspNetWebApi2Section.ExecuteAsync(controller, context, null, CallSite.Callvirt,
+            return (Task<HttpResponseMessage>)AspNetWebApi2Section.ExecuteAsync(controller, context, null, CallSite.Callvirt,
                 CallSite.Token(typeof(IHttpController), "ExecuteAsync", typeof(HttpControllerContext), typeof(CancellationToken)),
                 CallSite.Mvid(typeof(IHttpController)));
         }
@@ -135,7 +135,7 @@ namespace CaldeDor.Trace.Example
 
                 var handler = new HttpClientHandler();
                 var ping = new HttpRequestMessage(HttpMethod.Get, Program.ListenerUrl + "ok?from=example");
-                var pong = (HttpResponseMessage)await (Task<object>)HttpMessageHandlerSection.HttpMessageHandler_SendAsync(
+                var pong = await (Task<HttpResponseMessage>)HttpMessageHandlerSection.HttpMessageHandler_SendAsync(
                     handler, ping, null, CallSite.Callvirt,
                     CallSite.Token(typeof(HttpMessageHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
                     CallSite.Mvid(typeof(HttpMessageHandler)));
@@ -153,7 +153,7 @@ namespace CaldeDor.Trace.Example
         {
             var handler = new HttpClientHandler();
             var lookup = new HttpRequestMessage(HttpMethod.Get, Program.ListenerUrl + "items/" + id);
-            var answer = (HttpResponseMessage)await (Task<object>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(
+            var answer = await (Task<HttpResponseMessage>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(
                 handler, lookup, null, CallSite.Callvirt,
                 CallSite.Token(typeof(HttpClientHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
                 CallSite.Mvid(typeof(HttpClientHandler)));

@@ -27,7 +27,7 @@ namespace CaldeDor.Trace.Sections
             return ExecuteAsyncInternal(httpControllerInstance, controllerContext, cancellationToken, opCode, mdToken, moduleVersionPtr);
         }
 
-        private static async Task<object> ExecuteAsyncInternal(object controllerInstance, object contollerContext, CancellationToken cancellationToken, int opCode, int mdToken, long moduleVersionPtr)
+        private static async Task<HttpResponseMessage> ExecuteAsyncInternal(object controllerInstance, object contollerContext, CancellationToken cancellationToken, int opCode, int mdToken, long moduleVersionPtr)
         {
             Step step = null;
             Func<object, object, CancellationToken, Task<object>> methodBuilder;
@@ -56,7 +56,7 @@ namespace CaldeDor.Trace.Sections
             // calls through the same delegate with no transaction opened.
             if (!Settings.Instance.IsSectionEnabled("AspNetWebApi2"))
             {
-                return await methodBuilder(controllerInstance, contollerContext, cancellationToken).ConfigureAwait(false);
+                return (HttpResponseMessage)await methodBuilder(controllerInstance, contollerContext, cancellationToken).ConfigureAwait(false);
             }
 
             // The step is built before the original call so request data is captured even if the
@@ -74,7 +74,7 @@ namespace CaldeDor.Trace.Sections
                 // catch records the error instead.
                 Tracer.Instance.AddSection(await StepFactory.CreateStepStatusErrorFromHttpResponseMessageAsync(step, responseMessage));
 
-                return response;
+                return (HttpResponseMessage)response;
             }
             catch (Exception e)
             {

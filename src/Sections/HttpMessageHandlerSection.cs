@@ -47,7 +47,8 @@ namespace CaldeDor.Trace.Sections
             try
             {
                 // The invoker returns Task<object>, not Task<HttpResponseMessage>. The inner
-                // method can therefore await the invoker and hand the result back as object.
+                // method awaits the invoker and hands the result back as the
+                // Task<HttpResponseMessage> that the call site expects.
                 sendAsyncMethodInvoker = MethodBuilder<
                         Func<System.Net.Http.HttpMessageHandler, HttpRequestMessage, CancellationToken, Task<object>>>
                     .Start(moduleVersionPtr, mdToken, opCode, "SendAsync")
@@ -134,7 +135,7 @@ namespace CaldeDor.Trace.Sections
             var cts = cancellationTokenSource as CancellationTokenSource;
             return (cts?.Token ?? CancellationToken.None);
         }
-        private static async Task<object> HttpMessageHandler_SendAsync(
+        private static async Task<HttpResponseMessage> HttpMessageHandler_SendAsync(
             Func<System.Net.Http.HttpMessageHandler, HttpRequestMessage, CancellationToken, Task<object>>
                 sendAsyncMethodInvoker, Type handlerType, System.Net.Http.HttpMessageHandler handler,
             HttpRequestMessage request, CancellationToken cancellationToken)
@@ -144,7 +145,7 @@ namespace CaldeDor.Trace.Sections
             // through untraced.
             if (!(handler is HttpClientHandler) || !enableHttpClientForAzureTarge(request))
             {
-                return await sendAsyncMethodInvoker(handler, request, cancellationToken).ConfigureAwait(false);
+                return (HttpResponseMessage) await sendAsyncMethodInvoker(handler, request, cancellationToken).ConfigureAwait(false);
             }
 
             var step = Tracer.Instance.StartSection(
@@ -161,7 +162,7 @@ namespace CaldeDor.Trace.Sections
                     step.HttpRequestIpAddr = getHttpRequestIpAddress(request);
                 }
                 Tracer.Instance.AddSection(StepFactory.CreateStepStatusErrorFromHttpWebResponseForHttpc(step, result));
-                return result;
+                return (HttpResponseMessage) result;
             }
             catch (Exception ex)
             {

@@ -38,7 +38,7 @@ namespace CaldeDor.Trace.Tests
         private static string Execute(string url, out HttpResponseMessage response)
         {
             HttpResponseMessage answer = null;
-            var written = Traced.Output(async () => answer = (HttpResponseMessage)await Program.Execute(new OrdersController(), url));
+            var written = Traced.Output(async () => answer = await Program.Execute(new OrdersController(), url));
             response = answer;
             return written;
         }

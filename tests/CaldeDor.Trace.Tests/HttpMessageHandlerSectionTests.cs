@@ -35,7 +35,7 @@ namespace CaldeDor.Trace.Tests
             // The override's base call site, as the profiler rewrites it: call HttpClientHandler::SendAsync.
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                return (HttpResponseMessage)await (Task<object>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(this, request, null,
+                return await (Task<HttpResponseMessage>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(this, request, null,
                     (int)OpCodeValue.Call, CallSite.Token(typeof(HttpClientHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
                     CallSite.Mvid(typeof(HttpClientHandler)));
             }
@@ -43,10 +43,10 @@ namespace CaldeDor.Trace.Tests
 
         private static HttpResponseMessage Send(HttpMessageHandler handler, HttpRequestMessage request)
         {
-            var task = (Task<object>)HttpMessageHandlerSection.HttpMessageHandler_SendAsync(handler, request, null, CallSite.Callvirt,
+            var task = (Task<HttpResponseMessage>)HttpMessageHandlerSection.HttpMessageHandler_SendAsync(handler, request, null, CallSite.Callvirt,
                 CallSite.Token(typeof(HttpMessageHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
                 CallSite.Mvid(typeof(HttpMessageHandler)));
-            return (HttpResponseMessage)task.GetAwaiter().GetResult();
+            return task.GetAwaiter().GetResult();
         }
 
         [Fact]
@@ -55,11 +55,11 @@ namespace CaldeDor.Trace.Tests
             HttpResponseMessage response = null;
             var transaction = Traced.InTransaction(() =>
             {
-                var task = (Task<object>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(new HttpClientHandler(),
+                var task = (Task<HttpResponseMessage>)HttpMessageHandlerSection.HttpClientHandler_SendAsync(new HttpClientHandler(),
                     new HttpRequestMessage(HttpMethod.Get, Program.ListenerUrl + "ok?token=secret"), null, CallSite.Callvirt,
                     CallSite.Token(typeof(HttpClientHandler), "SendAsync", typeof(HttpRequestMessage), typeof(CancellationToken)),
                     CallSite.Mvid(typeof(HttpClientHandler)));
-                response = (HttpResponseMessage)task.Result;
+                response = task.Result;
             });
 
             Assert.Equal("pong", await response.Content.ReadAsStringAsync());

@@ -42,10 +42,11 @@ namespace CaldeDor.Trace.Sections
                 transaction.MethodHookDepth--;
             }
 
-            // The transaction's current step is ended, so pre and post calls must nest correctly
-            // for the matching step to close.
+            // The transaction's current step is ended when it is a HookMethod step, so a pre call
+            // that opened none ends no enclosing step; pre and post calls must nest correctly for
+            // the matching step to close.
             var methodStep = transaction?.CurrentStep;
-            if (methodStep == null) return;
+            if (methodStep == null || methodStep.MessageHash != "HookMethod") return;
 
             Tracer.Instance.EndSection(methodStep);
         }

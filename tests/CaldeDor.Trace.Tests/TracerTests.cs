@@ -36,7 +36,7 @@ namespace CaldeDor.Trace.Tests
         }
 
         [Fact]
-        public void HookedMethodOutsideATransactionRecordsNothing()
+        public void HookedMethodOutsideATransactionRecordsNothingAndEndsNoStepItDidNotOpen()
         {
             var written = Traced.Output(() =>
             {
@@ -47,6 +47,21 @@ namespace CaldeDor.Trace.Tests
 
             Assert.Null(ActiveTransaction.Instance.Transaction);
             Assert.Equal("", written);
+
+            // The pre call opened no step, so the post call leaves the transaction begun in between open.
+            Transaction begun = null;
+            Traced.Output(() =>
+            {
+                HookMethodSection.PreAction("Worker.Run");
+                var root = Tracer.Instance.StartTransaction(new Step { HttpUrl = "job" });
+                HookMethodSection.PostAction();
+                begun = ActiveTransaction.Instance.Transaction;
+                Tracer.Instance.EndTransaction(root);
+                return Task.CompletedTask;
+            });
+
+            Assert.NotNull(begun);
+            Assert.Equal(new[] { begun.TransactionStep }, begun.Steps);
         }
 
         [Fact]

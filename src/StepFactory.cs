@@ -627,8 +627,6 @@ namespace CaldeDor.Trace
                 return null;
             }
 
-            var tracer = Tracer.Instance;
-
             try
             {
                 var parentStep = ActiveTransaction.Instance.Transaction?.CurrentStep;
@@ -770,15 +768,10 @@ namespace CaldeDor.Trace
             // The connection string is parsed generically, so keys are not tied to one provider.
             // That is why several synonyms are tried for each field.
             var builder = new DbConnectionStringBuilder {ConnectionString = command.Connection.ConnectionString};
-            var dbName = GetConnectionStringValue(builder, "database", "Database", "dataSource");
-            step.DbName = dbName;
-
-            var dbUser = GetConnectionStringValue(builder, "user id", "User ID");
-            step.DbUser = dbUser;
-
-            var connectionString = GetConnectionStringValue(builder, "data source", "server", "Server", "Address",
+            step.DbName = GetConnectionStringValue(builder, "database", "Database", "dataSource");
+            step.DbUser = GetConnectionStringValue(builder, "user id", "User ID");
+            step.OutHost = GetConnectionStringValue(builder, "data source", "server", "Server", "Address",
                 "addr", "network address", "host", "Host");
-            step.OutHost = connectionString;
         }
 
         /// <summary>

@@ -414,7 +414,7 @@ namespace CaldeDor.Trace
 
                 var dataAdapterStep = new Step(parentStep);
                 dataAdapterStep.Type = PacketType.DBSql;
-                // Unlike CreateDdStep, the database type here comes from the adapter class through
+                // Unlike CreateDbStep, the database type here comes from the adapter class through
                 // DbUtils.GetDbType.
                 dataAdapterStep.DbType = DbUtils.GetDbType(classType);
 
@@ -431,7 +431,7 @@ namespace CaldeDor.Trace
             }
         }
 
-        public static Step CreateDdStep(object dbcommand)
+        public static Step CreateDbStep(object dbcommand)
         {
             // For Redis, Mongo, SQL and outbound HTTP, the blank transaction is started outside
             // the try. An exception from it therefore propagates to the caller.
@@ -468,7 +468,7 @@ namespace CaldeDor.Trace
                     return null;
                 }
 
-                var ddStep = new Step(parentStep);
+                var dbStep = new Step(parentStep);
                 // don't start sql run when parent step is also a database execute
                 //       connection pool open can be parent step
                 if (parentStep != null && parentStep.Type == PacketType.DBSql &&
@@ -477,14 +477,14 @@ namespace CaldeDor.Trace
                     return null;
                 }
 
-                ddStep.DbType = dbType;
-                ddStep.SqlQuery = command.CommandText;
-                ddStep.Type = PacketType.DBSql;
+                dbStep.DbType = dbType;
+                dbStep.SqlQuery = command.CommandText;
+                dbStep.Type = PacketType.DBSql;
                 // The plan fetch runs only once the step finishes, because it needs step.Elapsed.
                 // It is skipped unless plan fetching is enabled and HttpUtils.CheckSqlFetchTime
                 // accepts the elapsed time. It reuses the same command object, so that command
                 // must still be usable when the step completes.
-                ddStep.OnFinished += step =>
+                dbStep.OnFinished += step =>
                 {
                     // Any failure while fetching the plan is logged here and never reaches the
                     // code that finished the step.
@@ -505,9 +505,9 @@ namespace CaldeDor.Trace
                 };
                 // This reads command.Connection.ConnectionString. A command with no connection
                 // throws, and the outer catch then drops the whole step.
-                AddTagsFromDbCommand(ddStep, command);
+                AddTagsFromDbCommand(dbStep, command);
 
-                return ddStep;
+                return dbStep;
             }
             catch (Exception e)
             {

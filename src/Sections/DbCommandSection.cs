@@ -60,7 +60,7 @@ namespace CaldeDor.Trace.Sections
             
             // The step is started outside the try block. If StartSection throws, there is no step
             // to end and the target is never invoked.
-            Step step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(dbCommand));
+            Step step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(dbCommand));
             try
             {
                 return invokeTarget(dbCommand);
@@ -116,7 +116,7 @@ namespace CaldeDor.Trace.Sections
                 return invokeTarget(dbCommand, commandBehavior);
             }
                 
-            Step step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(dbCommand));
+            Step step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(dbCommand));
             try
             {
                 return invokeTarget(dbCommand, commandBehavior);
@@ -202,7 +202,7 @@ namespace CaldeDor.Trace.Sections
 
             // The step is started before the first await. It is ended in finally after the task
             // completes, so its duration includes the asynchronous wait.
-            Step step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            Step step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return await invokeTargetAsync(command, behavior, cancellationToken).ConfigureAwait(false);
@@ -248,9 +248,9 @@ namespace CaldeDor.Trace.Sections
                 return invokeTarget(dbCommand);
             }
             
-            // The untyped command object is passed to CreateDdStep here, while the earlier hooks
+            // The untyped command object is passed to CreateDbStep here, while the earlier hooks
             // pass the cast DbCommand.
-            var step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return invokeTarget(dbCommand);
@@ -313,7 +313,7 @@ namespace CaldeDor.Trace.Sections
                 return await invokeTargetAsync(command, cancellationToken).ConfigureAwait(false);
             }
 
-            Step step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            Step step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return await invokeTargetAsync(command, cancellationToken).ConfigureAwait(false);
@@ -363,7 +363,7 @@ namespace CaldeDor.Trace.Sections
                 return invokeTarget(dbCommand);
             }
             
-            var step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return invokeTarget(dbCommand);
@@ -426,7 +426,7 @@ namespace CaldeDor.Trace.Sections
                 return await invokeTargetAsync(command, cancellationToken).ConfigureAwait(false);
             }
 
-            Step step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            Step step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return await invokeTargetAsync(command, cancellationToken).ConfigureAwait(false);

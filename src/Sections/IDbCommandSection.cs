@@ -52,7 +52,7 @@ namespace CaldeDor.Trace.Sections
 
             // The step is built from the raw command object before execution. Its timing therefore
             // includes the full execution of the command.
-            var step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return executeReader(dbCommand);
@@ -111,7 +111,7 @@ namespace CaldeDor.Trace.Sections
                 return executeReader(dbCommand, commandBehavior);
             }
 
-            var step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 return executeReader(dbCommand, commandBehavior);
@@ -161,7 +161,7 @@ namespace CaldeDor.Trace.Sections
                 return executeNonQ(dbCommand);
             }
 
-            var step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 // The row count from the original call is returned as is. A step is recorded even
@@ -212,7 +212,7 @@ namespace CaldeDor.Trace.Sections
                 return executeScalar(dbCommand);
             }
 
-            var step = Tracer.Instance.StartSection(StepFactory.CreateDdStep(command));
+            var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
             try
             {
                 // The scalar result, including null or DBNull, is returned exactly as the original

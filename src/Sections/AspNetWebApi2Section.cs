@@ -27,7 +27,7 @@ namespace CaldeDor.Trace.Sections
             return ExecuteAsyncInternal(httpControllerInstance, controllerContext, cancellationToken, opCode, mdToken, moduleVersionPtr);
         }
 
-        private static async Task<HttpResponseMessage> ExecuteAsyncInternal(object controllerInstance, object contollerContext, CancellationToken cancellationToken, int opCode, int mdToken, long moduleVersionPtr)
+        private static async Task<HttpResponseMessage> ExecuteAsyncInternal(object controllerInstance, object controllerContext, CancellationToken cancellationToken, int opCode, int mdToken, long moduleVersionPtr)
         {
             Step step = null;
             Func<object, object, CancellationToken, Task<object>> methodBuilder;
@@ -40,7 +40,7 @@ namespace CaldeDor.Trace.Sections
                 methodBuilder = MethodBuilder<Func<object, object, CancellationToken, Task<object>>>
                                                 .Start(moduleVersionPtr, mdToken, opCode, "System.Threading.Tasks.Task ExecuteAsync(System.Web.Http.Controllers.HttpControllerContext, System.Threading.CancellationToken)")
                                                 .WithConcreteType(instrumentedInterface)
-                                                .WithParameters(contollerContext, cancellationToken)
+                                                .WithParameters(controllerContext, cancellationToken)
                                                 .WithNamespaceAndNameFilters("ExecuteAsync", "IHttpActionInvoker", "<ReplaceCancellationToken>b__*_0")
                                                 .Build();
             }
@@ -56,23 +56,22 @@ namespace CaldeDor.Trace.Sections
             // calls through the same delegate with no transaction opened.
             if (!Settings.Instance.IsSectionEnabled("AspNetWebApi2"))
             {
-                return (HttpResponseMessage)await methodBuilder(controllerInstance, contollerContext, cancellationToken).ConfigureAwait(false);
+                return (HttpResponseMessage)await methodBuilder(controllerInstance, controllerContext, cancellationToken).ConfigureAwait(false);
             }
 
             // The step is built before the original call so request data is captured even if the
             // call throws.
-            step = Tracer.Instance.StartTransaction(CreateAspNetWebApi2Step("AspNetWebApi2", "ExecuteAsync", contollerContext));
+            step = Tracer.Instance.StartTransaction(CreateAspNetWebApi2Step("AspNetWebApi2", "ExecuteAsync", controllerContext));
 
             try
             {
                 Tracer.Instance.AddSection(StepFactory.CreateStepHttpParamFromAspNetWebApi2(step, "ExecuteAsync"));
 
-                var response = await methodBuilder(controllerInstance, contollerContext, cancellationToken).ConfigureAwait(false);
+                var response = await methodBuilder(controllerInstance, controllerContext, cancellationToken).ConfigureAwait(false);
 
-                var responseMessage = response;
                 // Status and error are recorded only after the call completes; on an exception the
                 // catch records the error instead.
-                Tracer.Instance.AddSection(await StepFactory.CreateStepStatusErrorFromHttpResponseMessageAsync(step, responseMessage));
+                Tracer.Instance.AddSection(await StepFactory.CreateStepStatusErrorFromHttpResponseMessageAsync(step, response));
 
                 return (HttpResponseMessage)response;
             }
@@ -93,7 +92,7 @@ namespace CaldeDor.Trace.Sections
             }
         }
 
-        private static Step CreateAspNetWebApi2Step(string sectionName, string methodName, object contollerContext)
+        private static Step CreateAspNetWebApi2Step(string sectionName, string methodName, object controllerContext)
         {
             HttpRequestMessage httpRequestMessage = null;
 
@@ -102,17 +101,17 @@ namespace CaldeDor.Trace.Sections
             // Defaults stand if the request cannot be read: empty URL and host, method "GET".
             string requestMethod = "GET";
 
-            dynamic httpContollerContext = contollerContext;
+            dynamic httpControllerContext = controllerContext;
 
             try
             {
                 // Request is read through reflection so the context object need not be a known
                 // type at compile time.
-                dynamic requestProperty = httpContollerContext.GetType().GetProperty("Request");
+                dynamic requestProperty = httpControllerContext.GetType().GetProperty("Request");
 
                 if (requestProperty != null)
                 {
-                    dynamic request = requestProperty.GetValue(httpContollerContext);
+                    dynamic request = requestProperty.GetValue(httpControllerContext);
 
                     if (request is HttpRequestMessage requestMessage)
                     {
@@ -155,14 +154,14 @@ namespace CaldeDor.Trace.Sections
                         }
                         else
                         {
-                            CaldeDorLogs.Debug(string.Format("[ExecuteAsyncInternal][STEP_NULL] controllerContext = {0:n0} ", contollerContext));
+                            CaldeDorLogs.Debug(string.Format("[ExecuteAsyncInternal][STEP_NULL] controllerContext = {0:n0} ", controllerContext));
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                CaldeDorLogs.Debug(string.Format("[ExecuteAsyncInternal][STEP_NULL] controllerContext = {0:n0} , Exception:{1}", contollerContext, e));
+                CaldeDorLogs.Debug(string.Format("[ExecuteAsyncInternal][STEP_NULL] controllerContext = {0:n0} , Exception:{1}", controllerContext, e));
             }
 
             string headerValue = string.Empty;
@@ -198,7 +197,7 @@ namespace CaldeDor.Trace.Sections
 
                 if (string.IsNullOrEmpty(clientIpAddressString))
                 {
-                    clientIpAddressString = HttpUtils.GetClientIpAddress(httpContollerContext);
+                    clientIpAddressString = HttpUtils.GetClientIpAddress(httpControllerContext);
                 }
 
                 if (string.IsNullOrEmpty(clientIpAddressString))
@@ -251,7 +250,7 @@ namespace CaldeDor.Trace.Sections
             }
             catch (Exception e)
             {
-                CaldeDorLogs.Debug(string.Format("[ExecuteAsyncInternal][STEP_NULL] controllerContext = {0:n0} , Exception:{1}", contollerContext, e));
+                CaldeDorLogs.Debug(string.Format("[ExecuteAsyncInternal][STEP_NULL] controllerContext = {0:n0} , Exception:{1}", controllerContext, e));
                 return null;
             }
         }

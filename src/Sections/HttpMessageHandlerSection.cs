@@ -36,7 +36,7 @@ namespace CaldeDor.Trace.Sections
                 throw new ArgumentNullException("handler");
             }
 
-            var cancellationToken = checkInvokeSource(cancellationTokenSource);
+            var cancellationToken = getCancellationToken(cancellationTokenSource);
 
             // The opcode arrives as an int. It is narrowed to short before the enum cast so that
             // it matches the enum's underlying values.
@@ -95,7 +95,7 @@ namespace CaldeDor.Trace.Sections
                 throw new ArgumentNullException("handler");
             }
 
-            var cancellationToken = checkInvokeSource(cancellationTokenSource);
+            var cancellationToken = getCancellationToken(cancellationTokenSource);
 
             var code = (OpCodeValue) (short) opCode;
             var handlerTypeCall = typeof(System.Net.Http.HttpClientHandler);
@@ -130,7 +130,7 @@ namespace CaldeDor.Trace.Sections
         /// A missing or non-CancellationTokenSource argument becomes CancellationToken.None, so the
         /// original call still receives a valid token.
         /// </summary>
-        static CancellationToken checkInvokeSource(object cancellationTokenSource)
+        static CancellationToken getCancellationToken(object cancellationTokenSource)
         {
             var cts = cancellationTokenSource as CancellationTokenSource;
             return (cts?.Token ?? CancellationToken.None);
@@ -143,7 +143,7 @@ namespace CaldeDor.Trace.Sections
             // Only HttpClientHandler calls are traced. This avoids recording one request twice
             // when handlers are chained. Requests marked by the diagnostics client are also passed
             // through untraced.
-            if (!(handler is HttpClientHandler) || !enableHttpClientForAzureTarge(request))
+            if (!(handler is HttpClientHandler) || !enableHttpClientForAzureTarget(request))
             {
                 return (HttpResponseMessage) await sendAsyncMethodInvoker(handler, request, cancellationToken).ConfigureAwait(false);
             }
@@ -183,7 +183,7 @@ namespace CaldeDor.Trace.Sections
         /// Returns false only when X-MS-Host-HttpClient contains "DiagnosticsHandlerClient". A
         /// missing header or any other value returns true.
         /// </summary>
-        static bool enableHttpClientForAzureTarge(HttpRequestMessage request)
+        static bool enableHttpClientForAzureTarget(HttpRequestMessage request)
         {
             IEnumerable<string> values;
             if (request.Headers.TryGetValues("X-MS-Host-HttpClient", out values))

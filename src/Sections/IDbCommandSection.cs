@@ -136,10 +136,10 @@ namespace CaldeDor.Trace.Sections
         public static int ExecuteNonQuery(object command, int opCode, int mdToken,
             long moduleVersionPtr)
         {
-            Func<IDbCommand, int> executeNonQ;
+            Func<IDbCommand, int> executeNonQuery;
             try
             {
-                executeNonQ =
+                executeNonQuery =
                     MethodBuilder<Func<IDbCommand, int>>
                         .Start(moduleVersionPtr, mdToken, opCode, "ExecuteNonQuery")
                         .WithConcreteType(typeof(IDbCommand))
@@ -158,7 +158,7 @@ namespace CaldeDor.Trace.Sections
             // disables all of these database hooks.
             if (!Configuration.Settings.Instance.IsSectionEnabled("ExecuteReader"))
             {
-                return executeNonQ(dbCommand);
+                return executeNonQuery(dbCommand);
             }
 
             var step = Tracer.Instance.StartSection(StepFactory.CreateDbStep(command));
@@ -166,7 +166,7 @@ namespace CaldeDor.Trace.Sections
             {
                 // The row count from the original call is returned as is. A step is recorded even
                 // when the count is zero.
-                return executeNonQ(dbCommand);
+                return executeNonQuery(dbCommand);
             }
             catch (Exception ex)
             {

@@ -38,9 +38,7 @@ namespace CaldeDor.Trace.Sections
 
             var cancellationToken = getCancellationToken(cancellationTokenSource);
 
-            // The opcode arrives as an int. It is narrowed to short before the enum cast so that
-            // it matches the enum's underlying values.
-            var code = (OpCodeValue) (short) opCode;
+            var code = (OpCodeValue) opCode;
             var handlerTypeCall = typeof(System.Net.Http.HttpMessageHandler);
             Func<System.Net.Http.HttpMessageHandler, HttpRequestMessage, CancellationToken, Task<object>>
                 sendAsyncMethodInvoker = null;
@@ -97,7 +95,7 @@ namespace CaldeDor.Trace.Sections
 
             var cancellationToken = getCancellationToken(cancellationTokenSource);
 
-            var code = (OpCodeValue) (short) opCode;
+            var code = (OpCodeValue) opCode;
             var handlerTypeCall = typeof(System.Net.Http.HttpClientHandler);
             Func<System.Net.Http.HttpMessageHandler, HttpRequestMessage, CancellationToken, Task<object>>
                 sendAsyncMethodInvoker = null;
